@@ -208,7 +208,7 @@ public class AuthHandler : MonoBehaviour
                 
                 // update session
                 PlayerPrefs.SetString("session", result);
-                JsonUtility.FromJson<Session>(result);
+                sessionData = JsonUtility.FromJson<Session>(result);
                 
                 // launch launcher
                 ShowScreen(9, 0);

@@ -38,7 +38,7 @@ public class ComponentTests
         Assert.True(fields[0].isFocused);
 
         screen.SetActive(false);
-        Assert.False(fields.Any(f => f.isFocused));
+        Assert.DoesNotContain(fields, f => f.isFocused);
     }
 
     [Fact]
