@@ -900,6 +900,7 @@ public class AuthHandler : MonoBehaviour
         {
             if (error)
             {
+                CancelInvoke(nameof(TimeOut));
                 Error(errorPanel, "error: " + payload);
                 loadingPanel.SetActive(false);
                 cancelLoginButton.SetActive(false);
@@ -971,6 +972,7 @@ public class AuthHandler : MonoBehaviour
         {
             if (error)
             {
+                CancelInvoke(nameof(TimeOut));
                 Error(errorPanel, "error: " + payload);
                 loadingPanel.SetActive(false);
                 cancelLoginButton.SetActive(false);
@@ -1040,6 +1042,7 @@ public class AuthHandler : MonoBehaviour
         {
             if (error)
             {
+                CancelInvoke(nameof(TimeOut));
                 Error(errorPanel, "error: " + payload);
                 loadingPanel.SetActive(false);
                 cancelLoginButton.SetActive(false);

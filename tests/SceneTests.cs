@@ -6,44 +6,29 @@ using Xunit;
 // stand-in.
 public class SceneTests : IDisposable
 {
-    protected readonly AccountServer server;
-    protected readonly Scene scene;
+    private readonly Player player = new Player("GOLD=Gold");
+    private readonly AccountServer server;
+    private readonly Scene scene;
 
-    public SceneTests() : this(new AccountServer("GOLD=Gold"))
+    public SceneTests()
     {
-    }
-
-    protected SceneTests(AccountServer server)
-    {
-        this.server = server;
-        PlayerPrefs.DeleteKey("session");
-        PlayerPrefs.DeleteKey("keepLogin");
-        scene = new Scene(server.url, server.url + "social");
-        EngineLoop.Frame();
+        server = player.server;
+        scene = player.scene;
     }
 
     public void Dispose()
     {
-        server.Dispose();
+        player.Dispose();
     }
 
-    // Each line as the player types or clicks it, then frames until the loading panel is gone.
-    protected void Do(params string[] lines)
+    private void Do(params string[] lines)
     {
-        foreach (var line in lines)
-        {
-            scene.Do(line);
-            Frames.RunUntil(() => !scene.auth.loadingPanel.activeSelf);
-            EngineLoop.Frame();
-        }
+        player.Do(lines);
     }
 
-    protected void Shows(params string[] parts)
+    private void Shows(params string[] parts)
     {
-        foreach (var part in parts)
-        {
-            Assert.Contains(part, scene.Shown());
-        }
+        player.Shows(parts);
     }
 
     // A verified account, made through the sign-up and verification screens.

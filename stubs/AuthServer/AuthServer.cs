@@ -1,8 +1,11 @@
 // Stand-in for the game's account server, not the server itself: it answers the calls that
 // AuthHandler makes, keeps its accounts in memory and prints the mail it sends on its console.
-// Usage: AuthServer <port> [CODE=tier ...]   (the redeem codes it accepts and the tier each grants)
+// It also stands in for the OAuth providers' consent pages, where the person approves by default.
+// Usage: AuthServer <port> [CODE=tier ...] [--consent approve|deny|never]
+// (the redeem codes it accepts and the tier each grants; how the consent page is answered)
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -30,7 +33,11 @@ static class AuthServer
     private static readonly List<Account> accounts = new List<Account>();
     private static readonly Dictionary<string, Account> sessions = new Dictionary<string, Account>();
     private static readonly Dictionary<string, string> redeemCodes = new Dictionary<string, string>();
+    // One-time provider codes, with the provider and redirect url each was given for.
+    private static readonly Dictionary<string, string> providerCodes = new Dictionary<string, string>();
     private static readonly Random random = new Random();
+    private static string baseUrl;
+    private static string consent = "approve";
 
     static void Main(string[] args)
     {
@@ -38,10 +45,16 @@ static class AuthServer
         {
             redeemCodes[code[0]] = code[1];
         }
+        int consentAt = Array.IndexOf(args, "--consent");
+        if (consentAt > 0 && consentAt + 1 < args.Length)
+        {
+            consent = args[consentAt + 1];
+        }
+        baseUrl = $"http://127.0.0.1:{args[0]}/";
         var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{args[0]}/");
+        listener.Prefixes.Add(baseUrl);
         listener.Start();
-        Console.WriteLine($"account server listening on http://127.0.0.1:{args[0]}/");
+        Console.WriteLine($"account server listening on {baseUrl} (consent: {consent})");
         while (true)
         {
             var context = listener.GetContext();
@@ -59,7 +72,14 @@ static class AuthServer
             var body = text == "" ? new JObject() : JObject.Parse(text);
             lock (gate)
             {
-                Answer(context, route, body, request.QueryString["email"]);
+                if (route.StartsWith("GET oauth/"))
+                {
+                    AnswerOAuth(context, route.Substring("GET oauth/".Length), request.QueryString);
+                }
+                else
+                {
+                    Answer(context, route, body, request.QueryString["email"]);
+                }
             }
         }
         catch (JsonException)
@@ -200,6 +220,53 @@ static class AuthServer
                 Fail(context, 404, 0, "Not found: " + route);
                 return;
         }
+    }
+
+    // oauth/<provider>-auth-url, the provider's consent page oauth/<provider>/consent, and
+    // oauth/<provider>-auth, which trades a code for the session of that provider's account.
+    private static void AnswerOAuth(HttpListenerContext context, string route, NameValueCollection query)
+    {
+        string redirectUrl = query["redirectUrl"];
+        string provider = route.Split('-', '/')[0];
+        if (route == provider + "-auth-url")
+        {
+            var page = Encoding.UTF8.GetBytes($"{baseUrl}oauth/{provider}/consent?redirectUrl={Uri.EscapeDataString(redirectUrl ?? "")}");
+            context.Response.OutputStream.Write(page, 0, page.Length);
+            context.Response.Close();
+        }
+        else if (route == provider + "/consent" && consent != "never")
+        {
+            string code = Guid.NewGuid().ToString("N");
+            providerCodes[code] = provider + " " + redirectUrl;
+            context.Response.Redirect(redirectUrl + (consent == "deny" ? "?error=access_denied" : "?code=" + code));
+            context.Response.Close();
+        }
+        else if (route == provider + "-auth")
+        {
+            // A code is good once, for its own provider and, for Substar, its own redirect url.
+            string code = query["code"] ?? "";
+            bool good = providerCodes.TryGetValue(code, out string given) && given.Split(' ')[0] == provider
+                && (provider != "substar" || given == provider + " " + redirectUrl);
+            providerCodes.Remove(code);
+            if (!good)
+            {
+                Fail(context, 400, 0, "Invalid authorization code");
+                return;
+            }
+            string email = "player@" + provider + ".example";
+            var account = Find(email);
+            if (account == null)
+            {
+                account = new Account { email = email, username = provider + "player", verified = true };
+                accounts.Add(account);
+            }
+            ReplySession(context, account, Guid.NewGuid().ToString("N"));
+        }
+        else if (route != provider + "/consent")
+        {
+            Fail(context, 404, 0, "Not found: oauth/" + route);
+        }
+        // A consent page that is never answered leaves the browser waiting.
     }
 
     private static Account Find(string email)
