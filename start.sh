@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
-# Builds if needed, starts the account server stand-in on a free port (with any redeem codes
-# given here, e.g. ./start.sh GOLD1=Gold), runs the example host against it with the player's
-# lines from standard input, and stops the server when the host ends.
+# Builds if needed, starts the account server stand-in on a free port (with any redeem codes and
+# consent setting given here, e.g. ./start.sh GOLD=Gold --consent deny), runs the example host
+# against it with the player's lines from standard input, and stops the server when the host ends.
 set -euo pipefail
 cd "$(dirname "$0")"
 if [ ! -f example/bin/Debug/net48/LauncherHost.exe ] || [ ! -f stubs/AuthServer/bin/Debug/net48/AuthServer.exe ]; then
