@@ -6,8 +6,9 @@ using UnityEngine;
 using UnityEngine.Networking;
 
 /// <summary>
-/// One UnityWebRequest is shared by Get, the string Post, GenericApiCall and SetHeader. The
-/// form-data overloads build a new request for each call instead.
+/// Get, the string Post and GenericApiCall send the one UnityWebRequest that SetHeader sets, and
+/// each leaves a fresh one with the same headers for the next call. The form-data overloads build
+/// a new request for each call instead.
 /// </summary>
 [System.Serializable]
 public class ApiCaller
@@ -15,6 +16,7 @@ public class ApiCaller
     private UnityWebRequest request;
     private UploadHandlerRaw uploadHandler;
     private DownloadHandlerBuffer downloadHandler;
+    private Dictionary<string, string> headers = new Dictionary<string, string>();
     private CoroutineHolder staticCoroutine;
 
     /// <summary>
@@ -59,18 +61,20 @@ public class ApiCaller
         {
             if (!error)
             {
+                T response;
                 try
                 {
                     // JsonUtility needs T to be a serializable class with fields that match the
                     // JSON keys. A parse failure goes to onError, so exactly one of the two
                     // callbacks runs.
-                    var response = JsonUtility.FromJson<T>(result.text);
-                    onCompletedCallback(response);
+                    response = JsonUtility.FromJson<T>(result.text);
                 }
                 catch (Exception e)
                 {
                     onError("Invalid Json Format - error:" + e.Message);
+                    return;
                 }
+                onCompletedCallback(response);
             }
             else
             {
@@ -168,14 +172,16 @@ public class ApiCaller
         staticCoroutine.StartCoroutine(Call((bool error, DownloadHandler result) => {
             if (!error)
             {
+                T response;
                 try
                 {
-                    var response = JsonUtility.FromJson<T>(result.text);
-                    onCompletedCallback(false, response);
+                    response = JsonUtility.FromJson<T>(result.text);
                 }catch(Exception e)
                 {
                     onError(true, "Invalid Json Format - error:" + e.Message);
+                    return;
                 }
+                onCompletedCallback(false, response);
                 
             }
             else
@@ -202,15 +208,17 @@ public class ApiCaller
         staticCoroutine.StartCoroutine(CallSpecialData(www, (bool error, DownloadHandler result) => {
             if (!error)
             {
+                T response;
                 try
                 {
-                    var response = JsonUtility.FromJson<T>(result.text);
-                    onCompletedCallback(false, response);
+                    response = JsonUtility.FromJson<T>(result.text);
                 }
                 catch (Exception e)
                 {
                     onError(true, "Invalid Json Format - error:" + e.Message);
+                    return;
                 }
+                onCompletedCallback(false, response);
             }
             else
             {
@@ -226,15 +234,17 @@ public class ApiCaller
         staticCoroutine.StartCoroutine(CallSpecialData(www, (bool error, DownloadHandler result) => {
             if (!error)
             {
+                T response;
                 try
                 {
-                    var response = JsonUtility.FromJson<T>(result.text);
-                    onCompletedCallback(false, response);
+                    response = JsonUtility.FromJson<T>(result.text);
                 }
                 catch (Exception e)
                 {
                     onError(true, "Invalid Json Format - error:" + e.Message);
+                    return;
                 }
+                onCompletedCallback(false, response);
             }
             else
             {
@@ -302,15 +312,17 @@ public class ApiCaller
         staticCoroutine.StartCoroutine(Call((bool error, DownloadHandler result) => {
             if (!error)
             {
+                T response;
                 try
                 {
-                    var response = JsonUtility.FromJson<T>(result.text);
-                    onCompletedCallback(false, response);
+                    response = JsonUtility.FromJson<T>(result.text);
                 }
                 catch (Exception e)
                 {
                     onError(true, "Invalid Json Format - error:" + e.Message);
+                    return;
                 }
+                onCompletedCallback(false, response);
             }
             else
             {
@@ -339,22 +351,32 @@ public class ApiCaller
     //He wait until the call is done and return the request text in string or Download Handle
     IEnumerator Call(Action<bool,DownloadHandler> onCompleted)
     {
+        // A request is sent only once, so a fresh one with the same headers takes its place for
+        // the next call, also one made while this one is in flight.
+        var www = request;
+        request = new UnityWebRequest();
+        request.downloadHandler = new DownloadHandlerBuffer();
+        foreach (var header in headers)
+        {
+            request.SetRequestHeader(header.Key, header.Value);
+        }
+
         // Waits until the request finishes. The callback then runs on the main thread when the
         // coroutine resumes.
-        yield return request.SendWebRequest();
+        yield return www.SendWebRequest();
 
         // Any result other than Success counts as an error, including HTTP 4xx and 5xx responses.
-        if (request.result != UnityWebRequest.Result.Success)
+        if (www.result != UnityWebRequest.Result.Success)
         {
-            onCompleted(true,request.downloadHandler);
+            onCompleted(true,www.downloadHandler);
             // Dispose runs after the callback returns, so callbacks must read the handler's text
             // right away and not keep the handler.
-            request.Dispose();
+            www.Dispose();
         }
         else
         {
-            onCompleted(false,request.downloadHandler);
-            request.Dispose();
+            onCompleted(false,www.downloadHandler);
+            www.Dispose();
         }
     }
 
@@ -383,8 +405,9 @@ public class ApiCaller
     //Used to set headers for request
     public void SetHeader(string name, string value)
     {
-        // Sets the header only on the shared request. It does not affect the WWWForm or Dictionary
-        // overloads.
+        // Sets the header on the shared request and keeps it for the later calls. It does not
+        // affect the WWWForm or Dictionary overloads.
+        headers[name] = value;
         request.SetRequestHeader(name, value);
     }
 }

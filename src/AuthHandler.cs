@@ -11,6 +11,7 @@ public class AuthHandler : MonoBehaviour
     public string baseUrl;
 
     private CallbackManager callback;
+    private Coroutine errorHide;
     public string socialNetwork;
     public float timeoutLogin = 240f;
 
@@ -242,7 +243,7 @@ public class AuthHandler : MonoBehaviour
         {
             string url = baseUrl + "users/login";
             ApiCaller apiCaller = new ApiCaller();
-            string payload = "{\"email\":\"" + email + "\", \"password\":\"" + password + "\"}";
+            string payload = JsonUtility.ToJson(new LoginPayload { email = email, password = password });
             apiCaller.SetHeader("Content-Type", "application/json");
             apiCaller.Post(url, payload, (error, result) =>
             {
@@ -657,7 +658,7 @@ public class AuthHandler : MonoBehaviour
         string url = baseUrl + "auth/recover-password";
         ApiCaller apiCaller = new ApiCaller();
         apiCaller.SetHeader("Content-Type", "application/json");
-        string payload = "{\"email\":\"" + email.text + "\", \"code\":\"" + recoverCode.text + "\", \"newPassword\":\"" + recoverPassword.text + "\"}";
+        string payload = JsonUtility.ToJson(new RecoverPasswordPayload { email = email.text, code = recoverCode.text, newPassword = recoverPassword.text });
         apiCaller.Post(url, payload, (error, result) =>
         {
             loadingPanel.SetActive(false);
@@ -721,7 +722,7 @@ public class AuthHandler : MonoBehaviour
         
         ApiCaller apiCaller = new ApiCaller();
         apiCaller.SetHeader("Content-Type", "application/json");
-        string payload = "{\"email\":\"" + newEmail.text + "\", \"password\":\"" + prevPassword.text + "\", \"prev_email\":\"" + prevEmail.text + "\"}";
+        string payload = JsonUtility.ToJson(new ChangeEmailPayload { email = newEmail.text, password = prevPassword.text, prev_email = prevEmail.text });
         apiCaller.Post(url, payload, (error, result) =>
         {
             loadingPanel.SetActive(false);
@@ -779,7 +780,7 @@ public class AuthHandler : MonoBehaviour
         
         ApiCaller apiCaller = new ApiCaller();
         apiCaller.SetHeader("Content-Type", "application/json");
-        string payload = "{\"email\":\"" + newEmail.text + "\", \"password\":\"" + prevPassword.text + "\", \"prev_email\":\"" + prevEmail.text + "\", \"code\":\"" + newEmailCode.text + "\"}";
+        string payload = JsonUtility.ToJson(new ConfirmEmailChangePayload { email = newEmail.text, password = prevPassword.text, prev_email = prevEmail.text, code = newEmailCode.text });
         apiCaller.Post(url, payload, (error, result) =>
         {
             loadingPanel.SetActive(false);
@@ -842,7 +843,7 @@ public class AuthHandler : MonoBehaviour
         
         ApiCaller apiCaller = new ApiCaller();
         apiCaller.SetHeader("Content-Type", "application/json");
-        string payload = "{\"username\":\"" + reedemUsername.text + "\", \"code\":\"" + reedemCode.text + "\"}";
+        string payload = JsonUtility.ToJson(new RedeemCodePayload { username = reedemUsername.text, code = reedemCode.text });
         apiCaller.Post(url, payload, (error, result) =>
         {
             loadingPanel.SetActive(false);
@@ -1119,6 +1120,9 @@ public class AuthHandler : MonoBehaviour
             {
                 if (error)
                 {
+                    // Lets the caller close its loading panel and cancel its timeout; the message
+                    // shown below then replaces the caller's.
+                    onCompleted(true, result, "");
                     var errorResponse = JsonUtility.FromJson<ErrorResponse>(result);
                     if (errorResponse != null && errorResponse.message.error != null)
                     {
@@ -1222,7 +1226,12 @@ public class AuthHandler : MonoBehaviour
             errorText.color = Color.red;
         }
         
-        StartCoroutine(ErrorHide(errorPanel, errorText));
+        // A new message gets its own five seconds, so the hiding of an earlier one is stopped.
+        if (errorHide != null)
+        {
+            StopCoroutine(errorHide);
+        }
+        errorHide = StartCoroutine(ErrorHide(errorPanel, errorText));
     }
 
     private IEnumerator ErrorHide(GameObject errorPanel, TMP_Text errorText)

@@ -75,6 +75,27 @@ public class ApiCallerTests : System.IDisposable
     }
 
     [Fact]
+    public void OneCallerMakesCallAfterCallWithItsHeaders()
+    {
+        reply = "pong";
+        string first = null;
+        string second = null;
+        var caller = new ApiCaller();
+        caller.SetHeader("X-Test", "one");
+        caller.Get(url, (error, text) => first = error + " " + text);
+        caller.Post(url, "data", (error, text) => second = error + " " + text);
+        Frames.RunUntil(() => first != null && second != null);
+        Assert.Equal("False pong", first);
+        Assert.Equal("False pong", second);
+
+        first = null;
+        caller.Get(url, (error, text) => first = error + " " + text);
+        Frames.RunUntil(() => first != null);
+        Assert.Equal("False pong", first);
+        Assert.Equal("GET  one ", seen);
+    }
+
+    [Fact]
     public void TypedRepliesParseOrGoToOnError()
     {
         reply = "{\"version\":\"1.2\",\"version_launcher\":\"3.4\"}";

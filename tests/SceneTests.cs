@@ -72,6 +72,10 @@ public class SceneTests : IDisposable
 
         Do("keepMeLogged = off", "OnLoginButton");
         Assert.Equal("", PlayerPrefs.GetString("keepLogin"));
+
+        // A quote or backslash in a password stays part of it.
+        Register("b@b.c", "se\"cret\\123");
+        LogIn("b@b.c", "se\"cret\\123");
     }
 
     [Fact]
@@ -154,24 +158,24 @@ public class SceneTests : IDisposable
         Register("a@b.c", "secret123");
         Do("recoveryEmail = a@b.c", "RequestRecoveryCode recoveryEmail");
         Shows("screen: 10", "message: We have sent the recovery code, please check your inbox (green)");
-        Do("recoverCode = " + server.Mail("a@b.c", "recovery"), "recoverPassword = newsecret1", "confirmRecoverPassword = newsecret2", "SendRecoveryCode recoveryEmail");
+        Do("recoverCode = " + server.Mail("a@b.c", "recovery"), "recoverPassword = new\"secret\\1", "confirmRecoverPassword = newsecret2", "SendRecoveryCode recoveryEmail");
         Shows("message: Passwords do not match (red)");
-        Do("confirmRecoverPassword = newsecret1", "SendRecoveryCode recoveryEmail");
+        Do("confirmRecoverPassword = new\"secret\\1", "SendRecoveryCode recoveryEmail");
         Shows("screen: 1", "message: Password changed, please login again (green)");
-        LogIn("a@b.c", "newsecret1");
+        LogIn("a@b.c", "new\"secret\\1");
     }
 
     [Fact]
     public void EmailChangeIsRequestedThenConfirmed()
     {
-        Register("a@b.c", "secret123");
+        Register("a@b.c", "se\"cret\\123");
         Do("newEmail = new@b.c", "prevEmail = a@b.c", "prevPassword = wrong", "RequestChangeEmailCode");
         Shows("message: Invalid email or password (red)");
-        Do("prevPassword = secret123", "RequestChangeEmailCode");
+        Do("prevPassword = se\"cret\\123", "RequestChangeEmailCode");
         Shows("screen: 11", "message: We have sent the change email code, please check your inbox (green)");
         Do("newEmailCode = " + server.Mail("new@b.c", "email change"), "SendChangeEmailCode");
         Shows("screen: 1", "message: Email changed, please login again (green)");
-        LogIn("new@b.c", "secret123");
+        LogIn("new@b.c", "se\"cret\\123");
     }
 
     [Fact]

@@ -102,7 +102,7 @@ namespace UnityEngine
                 }
                 foreach (var routine in routines.ToList())
                 {
-                    if (routine.resumeAt <= time && (routine.operation == null || routine.operation.isDone))
+                    if (routines.Contains(routine) && routine.resumeAt <= time && (routine.operation == null || routine.operation.isDone))
                     {
                         Step(routine);
                     }
@@ -152,7 +152,12 @@ namespace UnityEngine
             routines.Add(routine);
             // The coroutine runs to its first yield at once, as in Unity.
             Step(routine);
-            return new Coroutine();
+            return new Coroutine { routine = routine };
+        }
+
+        internal static void StopCoroutine(Coroutine coroutine)
+        {
+            routines.Remove((Routine)coroutine.routine);
         }
 
         internal static void Invoke(MonoBehaviour owner, string methodName, float seconds)

@@ -23,8 +23,24 @@ namespace UnityEngine.Networking
         private static readonly HttpClient client = new HttpClient();
         private readonly Dictionary<string, string> headers = new Dictionary<string, string>();
 
-        public string url { get; set; }
-        public string method { get; set; } = "GET";
+        private string address;
+        private string verb = "GET";
+        private bool sent;
+
+        // As in Unity, a request is sent once: after that its url and method can't change and it
+        // can't be sent again.
+        public string url
+        {
+            get { return address; }
+            set { CheckUnsent(); address = value; }
+        }
+
+        public string method
+        {
+            get { return verb; }
+            set { CheckUnsent(); verb = value; }
+        }
+
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; }
@@ -63,8 +79,18 @@ namespace UnityEngine.Networking
             headers[name] = value;
         }
 
+        private void CheckUnsent()
+        {
+            if (sent)
+            {
+                throw new InvalidOperationException("This UnityWebRequest has already been sent");
+            }
+        }
+
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
+            CheckUnsent();
+            sent = true;
             var operation = new UnityWebRequestAsyncOperation();
             result = Result.InProgress;
             Task.Run(async () =>

@@ -84,6 +84,11 @@ namespace UnityEngine
             return EngineLoop.StartCoroutine(this, routine);
         }
 
+        public void StopCoroutine(Coroutine routine)
+        {
+            EngineLoop.StopCoroutine(routine);
+        }
+
         public void Invoke(string methodName, float time)
         {
             EngineLoop.Invoke(this, methodName, time);
@@ -112,7 +117,10 @@ namespace UnityEngine
 
     public class YieldInstruction { }
 
-    public sealed class Coroutine : YieldInstruction { }
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal object routine;
+    }
 
     public sealed class WaitForSeconds : YieldInstruction
     {

@@ -1,0 +1,11 @@
+using System;
+
+/// <summary>
+/// The body of users/login.
+/// </summary>
+[Serializable]
+public class LoginPayload
+{
+    public string email;
+    public string password;
+}

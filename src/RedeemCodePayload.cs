@@ -1,0 +1,11 @@
+using System;
+
+/// <summary>
+/// The body of utils/code-submit.
+/// </summary>
+[Serializable]
+public class RedeemCodePayload
+{
+    public string username;
+    public string code;
+}
