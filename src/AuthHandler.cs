@@ -292,8 +292,7 @@ public class AuthHandler : MonoBehaviour
                             email = email,
                             password = password
                         };
-                        string payload2 = JsonUtility.ToJson(keepLogin);
-                        PlayerPrefs.SetString("keepLogin", payload2);
+                        PlayerPrefs.SetString("keepLogin", JsonUtility.ToJson(keepLogin));
                     }
                     else
                     {
@@ -525,17 +524,17 @@ public class AuthHandler : MonoBehaviour
             return;
         }
         
-        var payload = new VerifyCodePayload()
+        var verifyCodePayload = new VerifyCodePayload()
         {
             email = verifyEmail.text,
             code = codeText.text,
         };
         
-        string payload2 = JsonUtility.ToJson(payload);
+        string payload = JsonUtility.ToJson(verifyCodePayload);
         string url = baseUrl + "auth/verify";
         ApiCaller apiCaller = new ApiCaller();
         apiCaller.SetHeader("Content-Type", "application/json");
-        apiCaller.Post(url, payload2, (error, result) =>
+        apiCaller.Post(url, payload, (error, result) =>
         {
             loadingPanel.SetActive(false);
             if (error)
@@ -1165,8 +1164,8 @@ public class AuthHandler : MonoBehaviour
                     }
                     else if (context.Request.QueryString.Get("code") == null)
                     {
-                        string errorMessage2 = "Malformed authorization response. " + context.Request.QueryString;
-                        onCompleted(true, errorMessage2, "");
+                        string errorMessage = "Malformed authorization response. " + context.Request.QueryString;
+                        onCompleted(true, errorMessage, "");
                     }
                     else
                     {
