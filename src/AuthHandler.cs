@@ -320,13 +320,13 @@ public class AuthHandler : MonoBehaviour
     {
         ShowScreen(9, 1);
         FindObjectOfType<LauncherManager>().offline = true;
-        gameTierText.text = $"SOULCOOM Offline";
+        gameTierText.text = "SOULCOOM Offline";
         userInformationPanel.SetActive(true);
         userEmail.text = "-";
         userUsername.text = "Offline User";
     }
     
-    #region Singup
+    #region Signup
 
     public void OnSignupButton()
     {
@@ -369,7 +369,7 @@ public class AuthHandler : MonoBehaviour
 
     private void Signup(string email, string password, string username, bool newsletter)
     {
-          try
+        try
         {
             string url = baseUrl + "users/create";
             ApiCaller apiCaller = new ApiCaller();
@@ -554,7 +554,6 @@ public class AuthHandler : MonoBehaviour
                     if (errorResponse.message.error.Code == 101)
                     {
                         ShowScreen(6, 1);
-                        verifyEmail.text = verifyEmail.text;
                     }
                 }
                 else
